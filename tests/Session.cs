@@ -78,9 +78,10 @@ public abstract class Session : IDisposable {
     }
 
     internal static void Select(Connector c, int pid) {
+        ComboBox apps = Field<ComboBox>(c, "apps");
         Click(c, "refresh");
-        foreach (object item in Field<ComboBox>(c, "apps").Items)
-            if ((int)Field<Dictionary<string, object>>(item, "data")["pid"] == pid) Field<ComboBox>(c, "apps").SelectedItem = item;
+        foreach (object item in apps.Items)
+            if ((int)Field<Dictionary<string, object>>(item, "data")["pid"] == pid) apps.SelectedItem = item;
     }
 
     internal static void Share(Connector c, int pid) {
