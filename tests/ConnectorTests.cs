@@ -100,9 +100,14 @@ public class ConnectorTests : Session {
         Until(delegate { return Status(resumed).StartsWith("Connected · sharing viewer · PID " + first.Id); }, 30);
         resumed.Close();
 
-        Run(exe);
+        Process second = Run(exe);
         Connector choose = Open();
         Assert.Equal("Multiple copies of the saved application are open. Select one manually.", Status(choose));
         Assert.False(Field<bool>(choose, "worker"));
+        // The next timed try keeps the copy that the user picked.
+        Select(choose, second.Id);
+        Field<Label>(choose, "status").Text = "";
+        Until(delegate { return Status(choose) != ""; }, 15);
+        Assert.Equal(second.Id, Field<Dictionary<string, object>>(Field<ComboBox>(choose, "apps").SelectedItem, "data")["pid"]);
     }
 }
