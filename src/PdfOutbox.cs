@@ -18,17 +18,17 @@ class PdfOutbox
 		// Reparse points (symlinks, junctions) are refused before opening, so a listed name cannot
 		// pull in a file from outside the folder.
 		if((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0)throw new IOException("Linked files are not shared");
-		using(FileStream x = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+		using(FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
 		{
 			// Limit is 8388608 bytes (8 MiB), which also keeps the int cast below in range; 12
 			// bytes is the floor for a header plus trailer.
-			if(x.Length < 12 || x.Length > Limit)throw new IOException("PDF must be under 8 MB");
-			byte[] b = new byte[(int)x.Length]; int at = 0;
+			if(stream.Length < 12 || stream.Length > Limit)throw new IOException("PDF must be under 8 MB");
+			byte[] b = new byte[(int)stream.Length]; int at = 0;
 			while(at < b.Length)
 			{
 				// Read may return fewer bytes than asked, so it loops; a zero return means the
 				// file shrank after Length was taken.
-				int n = x.Read(b, at, b.Length - at); if(n == 0)throw new IOException("Incomplete PDF");
+				int n = stream.Read(b, at, b.Length - at); if(n == 0)throw new IOException("Incomplete PDF");
 				at += n;
 			}
 			// A complete PDF starts with "%PDF-" and has "%%EOF" in its last 2048 bytes; this
